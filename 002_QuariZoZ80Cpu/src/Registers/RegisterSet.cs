@@ -9,16 +9,8 @@ namespace QuariZo.Z80Cpu.Registers;
 /// <summary>
 /// Every register starts at zero; Z80.Reset sets A, F, PC and SP through an object initializer.
 /// </summary>
-public class RegisterSet
+public class RegisterSet : GeneralRegisters
 {
-    public byte A { get; set; }
-    public Flags F { get; set; }
-    public byte B { get; set; }
-    public byte C { get; set; }
-    public byte D { get; set; }
-    public byte E { get; set; }
-    public byte H { get; set; }
-    public byte L { get; set; }
     public byte I { get; set; }
     public byte R { get; set; }
     public ushort PC { get; set; }
@@ -99,5 +91,5 @@ public class RegisterSet
         set => XHL = (ushort)((XH << 8) | value);
     }
 
-    public PrimeRegisterSet Prime { get; } = new();
+    public GeneralRegisters Prime { get; } = new();
 }

@@ -1,9 +1,10 @@
 /*
- * The shadow registers A', F', B', C', D', E', H' and L' that EX AF,AF and EXX swap with.
+ * A, F, B, C, D, E, H and L, the registers that the Z80 holds twice: RegisterSet's own, and the
+ * shadow set in RegisterSet.Prime that EX AF,AF and EXX swap with.
  */
 namespace QuariZo.Z80Cpu.Registers;
 
-public class PrimeRegisterSet
+public class GeneralRegisters
 {
     public byte A { get; set; }
     public Flags F { get; set; }
