@@ -47,7 +47,7 @@ public class Z80
     private sbyte _indexRegisterOffset;
     /// <summary>
     /// Raised by EI so that neither Run nor TriggerInt accepts a maskable interrupt until one more
-    /// instruction has started; Run clears it just before the next Step.
+    /// instruction has started; Step clears it as it starts that instruction.
     /// </summary>
     private bool _isEIPending;
     /// <summary>
@@ -1851,7 +1851,7 @@ public class Z80
 
     /// <summary>
     /// Maps undocumented ED encodings onto existing actions by numeric key: seven more NEG mirrors,
-    /// six RETN mirrors and four IM mirrors.
+    /// six RETN mirrors and five IM mirrors.
     /// </summary>
     private void AddUndocumentedInstructions()
     {
@@ -1872,6 +1872,7 @@ public class Z80
 
         _opCodes[0xED4E] = _opCodes["IM 0"];
         _opCodes[0xED66] = _opCodes["IM 0"];
+        _opCodes[0xED6E] = _opCodes["IM 0"];
         _opCodes[0xED76] = _opCodes["IM 1"];
         _opCodes[0xED7E] = _opCodes["IM 2"];
     }
@@ -2026,6 +2027,10 @@ public class Z80
     {
         var isDone = false;
         
+        // Cleared here, after Run's interrupt check, so the instruction following EI always runs
+        // before an interrupt is accepted.
+        _isEIPending = false;
+
         while (!isDone)
         {
             var opCode = FetchOpCode();
@@ -2086,10 +2091,6 @@ public class Z80
                 
                 continue;
             }
-            
-            // Cleared here, after the interrupt check, so the instruction following EI always runs
-            // before an interrupt is accepted.
-            _isEIPending = false;
             
             BeforeInstruction?.Invoke(Registers.PC);
             

@@ -78,6 +78,35 @@ public class InterruptTests
     }
 
     [Fact]
+    public void EiHoldsOffTheInterruptUntilTheNextInstructionStartsWhenSteppedOrBroken()
+    {
+        // EI; NOP; NOP, stepped by the host, then run with a break before the NOP after EI
+        var stepped = new Z80(new TestMemory(0xFB, 0x00, 0x00)) { IM = InterruptMode.Mode1 };
+        stepped.Step();
+        stepped.TriggerInt(0xFF);
+        Assert.Equal(0x0001, stepped.Registers.PC);
+        stepped.Step();
+        stepped.TriggerInt(0xFF);
+        Assert.Equal(0x0038, stepped.Registers.PC);
+
+        var broken = new Z80(new TestMemory(0xFB, 0x00, 0x00)) { IM = InterruptMode.Mode1 };
+        var seen = new List<int>();
+        broken.BeforeInstruction += pc =>
+        {
+            seen.Add(pc);
+            if (seen.Count == 2)
+            {
+                broken.Break();
+            }
+        };
+
+        broken.Run(FrameTicks);
+        broken.Run();
+
+        Assert.Equal([0x00, 0x01, 0x01, 0x38], seen[..4]);
+    }
+
+    [Fact]
     public void TriggerNmi_JumpsTo0x66AndRetnRestoresIff1()
     {
         var memory = new TestMemory();

@@ -75,6 +75,7 @@ public class StepTests
         Assert.Same(index[0xED44], index[0xED7C]);
         Assert.Same(index[0xED45], index[0xED55]);
         Assert.Same(index[0xED56], index[0xED76]);
+        Assert.Same(index[0xED46], index[0xED6E]);
         Assert.Throws<KeyNotFoundException>(() => index["LD (HL),(HL)"]);
     }
 
