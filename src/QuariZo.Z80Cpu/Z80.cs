@@ -1131,7 +1131,7 @@ public class Z80
     /// </summary>
     private void Execute_LDIR_LDDR(bool increment)
     {
-        var pc = Registers.DE;
+        var de = Registers.DE;
         
         Execute_LDI_LDD(increment);
 
@@ -1141,7 +1141,7 @@ public class Z80
         }
 
         Registers.PC -= 2;
-        Clock.AddMemoryContention(pc, 5, 1);
+        Clock.AddMemoryContention(de, 5, 1);
     }
 
     /// <summary>
@@ -1188,7 +1188,7 @@ public class Z80
     /// </summary>
     private void Execute_CPIR_CPDR(bool increment)
     {
-        var pc = Registers.HL;
+        var hl = Registers.HL;
         
         var result = Execute_CPI_CPD(increment);
 
@@ -1198,7 +1198,7 @@ public class Z80
         }
 
         Registers.PC -= 2;
-        Clock.AddMemoryContention(pc, 5, 1);
+        Clock.AddMemoryContention(hl, 5, 1);
     }
 
     private void AddGeneralPurposeArithmeticInstructions()
@@ -1422,7 +1422,7 @@ public class Z80
     /// </summary>
     private void ExecuteRepeated(bool increment, Action<bool> instruction, bool isInput)
     {
-        var pc = Registers.HL;
+        var hl = Registers.HL;
         
         instruction(increment);
         
@@ -1434,7 +1434,7 @@ public class Z80
         }
 
         Registers.PC -= 2;
-        Clock.AddMemoryContention(isInput ? pc : Registers.BC, 5, 1);
+        Clock.AddMemoryContention(isInput ? hl : Registers.BC, 5, 1);
     }
 
     /// <summary>
@@ -1593,13 +1593,13 @@ public class Z80
         {
             var value = ReadByte(Registers.HL);
 
-            var lowDigit = (byte) (((value << 4) | (Registers.A & 0x0F)));
+            var newValue = (byte) (((value << 4) | (Registers.A & 0x0F)));
             
             Clock.AddMemoryContention(Registers.HL, 4, 1);
             
             Registers.A = (byte) ((value >> 4) | Registers.A & 0xF0);
                 
-            WriteByte(Registers.HL, lowDigit);
+            WriteByte(Registers.HL, newValue);
 
             Registers.F &= Flags.C;
             Registers.F |= Registers.A == 0 ? Flags.Z : Flags.None;
@@ -1612,13 +1612,13 @@ public class Z80
         {
             var value = ReadByte(Registers.HL);
             
-            var lowDigit = (byte) ((value >> 4) | (Registers.A << 4));
+            var newValue = (byte) ((value >> 4) | (Registers.A << 4));
             
             Clock.AddMemoryContention(Registers.HL, 4, 1);
             
             Registers.A = (byte) ((value & 0x0F) | (Registers.A & 0xF0));
             
-            WriteByte(Registers.HL, lowDigit);
+            WriteByte(Registers.HL, newValue);
             
             Registers.F &= Flags.C;
             Registers.F |= Registers.A == 0 ? Flags.Z : Flags.None;
