@@ -25,7 +25,7 @@ public class Z80
     /// <summary>
     /// Restart target shared by the RST 38h opcode and by maskable interrupts in modes 0 and 1.
     /// </summary>
-    private const int RST38 = 0x38;  // 56
+    private const int RST38 = 0x38;
     
     /// <summary>
     /// Indexed by bit number 0–7, so BitMasks[3] is 0x08. InvertedBitMasks holds the complement of
@@ -180,7 +180,7 @@ public class Z80
         Registers.F &= Flags.P | Flags.Z | Flags.S;
         
         // Half carry from bit 11
-        Registers.F |= (Flags)(byte)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
+        Registers.F |= (Flags)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
         
         // Undocumented flags
         Registers.F |= (Flags) (resultWord >> 8) & (Flags.X | Flags.Y);
@@ -205,7 +205,7 @@ public class Z80
 
         Registers.F = resultWord > 0x7FFF ? Flags.S : Flags.None;
         Registers.F |= resultWord == 0 ? Flags.Z : Flags.None;
-        Registers.F |= (Flags)(byte)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
+        Registers.F |= (Flags)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
         Registers.F |= result > 65535 ? Flags.C : Flags.None;
         Registers.F |= (((oldValue ^ value) & 0x8000) == 0) && (((oldValue ^ resultWord) & 0x8000) != 0)
             ? Flags.P
@@ -234,7 +234,7 @@ public class Z80
         Registers.F = Flags.N;
         Registers.F |= resultWord > 0x7FFF ? Flags.S : Flags.None;
         Registers.F |= resultWord == 0 ? Flags.Z : Flags.None;
-        Registers.F |= (Flags)(byte)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
+        Registers.F |= (Flags)((oldValue ^ value ^ resultWord) >> 8) & Flags.H;
         Registers.F |= result < 0 ? Flags.C : Flags.None;
         Registers.F |= (((oldValue ^ value) & 0x8000) != 0) && (((oldValue ^ resultWord) & 0x8000) != 0)
             ? Flags.P
@@ -504,7 +504,7 @@ public class Z80
         var result = Registers.A - value - (subCarry ? ((byte)Registers.F & 1) : 0);
         var resultByte = (byte) result;
 
-        Registers.F = (Flags)((0xA8 & resultByte) | 0x02 /*0000 0010 */);
+        Registers.F = (Flags)(0xA8 & resultByte) | Flags.N;
         Registers.F |= resultByte == 0 ? Flags.Z : Flags.None;
         Registers.F |= (Flags)((oldValue ^ value ^ resultByte) & 0x10);
         Registers.F |= result < 0 ? Flags.C : Flags.None;
@@ -1169,7 +1169,7 @@ public class Z80
         var result = Registers.A - value;
 
         Registers.F &= Flags.C;
-        Registers.F |= (Flags) (2 /* must be always 1 */ | (result & 0x80)); // + sign
+        Registers.F |= Flags.N | (Flags)(result & 0x80); // + sign
         Registers.F |= result == 0 ? Flags.Z : Flags.None;
         Registers.F |= (Flags)((Registers.A ^ value ^ result) & 0x10);
 
@@ -1255,7 +1255,7 @@ public class Z80
             Registers.A = (byte) ~Registers.A;
 
             Registers.F &= Flags.C | Flags.P | Flags.Z | Flags.S;
-            Registers.F |= (Flags)(0x12 | (0x28 & Registers.A)); 
+            Registers.F |= Flags.H | Flags.N | (Flags)(0x28 & Registers.A);
         };
         
         // Computes 0 - A through two's complement. C is set unless A was 0, P/V only when A was
@@ -1279,12 +1279,12 @@ public class Z80
         {
             var h = (Registers.F & Flags.C) == Flags.C;
 
-            Registers.F = (Flags) (((byte) (Registers.F & (Flags.C | Flags.P | Flags.Z | Flags.S)) | (0x28 & Registers.A)) ^ 0x01);
+            Registers.F = (Registers.F & (Flags.C | Flags.P | Flags.Z | Flags.S) | (Flags)(0x28 & Registers.A)) ^ Flags.C;
             Registers.F |= h ? Flags.H : Flags.None;
         };
         
         // Keeps S, Z and P/V, sets C, clears H and N, and copies Y and X from A.
-        _opCodes["SCF"] = () => Registers.F = (Flags) ((byte) (Registers.F & (Flags.P | Flags.Z | Flags.S) | Flags.C) | (0x28 & Registers.A));
+        _opCodes["SCF"] = () => Registers.F = Registers.F & (Flags.P | Flags.Z | Flags.S) | Flags.C | (Flags)(0x28 & Registers.A);
     }
 
     /// <summary>
@@ -1336,7 +1336,7 @@ public class Z80
 
         Registers.F &= Flags.C;
         Registers.F |= (Flags)(0x80 & value);
-        Registers.F |= (Flags)Parity.Lookup[value];
+        Registers.F |= Parity.Lookup[value];
         
         Registers.F |= value == 0 ? Flags.Z : Flags.None;
         Registers.F |= (Flags)(value & 0x28);
@@ -1604,7 +1604,7 @@ public class Z80
             Registers.F &= Flags.C;
             Registers.F |= Registers.A == 0 ? Flags.Z : Flags.None;
             Registers.F |= (Flags)(0xA8 & Registers.A); // YF/XF
-            Registers.F |= (Flags) Parity.Lookup[Registers.A];
+            Registers.F |= Parity.Lookup[Registers.A];
         };
         
         // Rotates right: with (HL)=0x12 and A=0x34, memory becomes 0x41 and A becomes 0x32.
@@ -1623,7 +1623,7 @@ public class Z80
             Registers.F &= Flags.C;
             Registers.F |= Registers.A == 0 ? Flags.Z : Flags.None;
             Registers.F |= (Flags)(0xA8 & Registers.A); // YF/XF
-            Registers.F |= (Flags) Parity.Lookup[Registers.A];
+            Registers.F |= Parity.Lookup[Registers.A];
         };
 
         _opCodes["RLC A"] = () => Registers.A = Execute_ShiftRotate(ShiftRotateOperation.RLC, Registers.A);
@@ -1845,8 +1845,8 @@ public class Z80
     {
         Registers.F = (Flags)(0xA8 & result); // YF/XF
         Registers.F |= result == 0 ? Flags.Z : Flags.None;
-        Registers.F |= (Flags)((byte)carry & 0x01);
-        Registers.F |= (Flags) Parity.Lookup[result];
+        Registers.F |= (Flags)(carry & 0x01);
+        Registers.F |= Parity.Lookup[result];
     }
 
     /// <summary>
