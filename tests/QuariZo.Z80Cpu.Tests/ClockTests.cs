@@ -1,5 +1,5 @@
 /*
- * Job 2: instruction timing, frames and the 48K's memory and port contention.
+ * Instruction timing, frames and the 48K's memory and port contention.
  */
 namespace QuariZo.Z80Cpu.Tests;
 

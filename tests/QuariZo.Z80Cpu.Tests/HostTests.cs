@@ -1,5 +1,5 @@
 /*
- * Jobs 5 to 8, as a host drives Z80: breakpoints, port I/O, fetch events and Reset.
+ * A host driving Z80: breakpoints, port I/O, fetch events and Reset.
  */
 using QuariZo.Z80Cpu.Registers;
 

@@ -1,5 +1,5 @@
 /*
- * Jobs 3 and 4: maskable interrupts taken by Run, the IM 2 vector, and the NMI with RETN.
+ * Maskable interrupts taken by Run, the IM 2 vector, and the NMI with RETN.
  */
 namespace QuariZo.Z80Cpu.Tests;
 

@@ -1,6 +1,6 @@
 /*
- * Job 1, stepping instructions with their prefixes, and job 9, the CB table that the opcode index
- * takes from the disassembly part; with the rules the opcode index rests on.
+ * Stepping instructions with their prefixes, and the CB table that the opcode index takes from
+ * the disassembly part; with the rules the opcode index rests on.
  */
 using System.Reflection;
 using QuariZo.Spectron.Disassembly;
