@@ -4,9 +4,4 @@
  */
 namespace QuariZo.Spectron.Disassembly;
 
-internal sealed record InstructionTemplate(string Pattern, bool IsUndocumented = false)
-{
-    public string Pattern { get; init; } = Pattern;
-
-    public bool IsUndocumented { get; init; } = IsUndocumented;
-}
+internal sealed record InstructionTemplate(string Pattern, bool IsUndocumented = false);
